@@ -21,15 +21,21 @@ public class SimulationTests
       }
    }
 
+   /// <summary>
+   /// Through the mod's instance, as the mod joins the simulation: its Gz input is inverted, so
+   /// -7 is the blackout side.
+   /// </summary>
    [Fact]
    public void SustainedSevenGKnocksOutAndOneGLetsItWakeLater()
    {
-      var instance = NewInstance();
+      var instance = new KSAGEffectsLogicInstance("Mira");
       double tunnelVisionBefore = 0;
       while (!instance.IsUnconscious && instance.Time < 15)
       {
          tunnelVisionBefore = instance.VisualTunnelVisionLevel;
-         instance.Update(0.02, 0, 0, 7);
+         instance.AddPendingInput(0.02, 0, 0, -7, "Vessel");
+         instance.TryTakePending(out double dt, out double gx, out double gy, out double gz);
+         instance.Update(dt, gx, gy, gz);
       }
       Assert.InRange(instance.Time, 4, 12);
       Assert.True(tunnelVisionBefore > 0.5);

@@ -149,6 +149,36 @@ namespace KSAGEffects.Ui
 			DrawCrewDetailWindows(_crew);
 		}
 
+		/// <summary>
+		/// Draws the panel inside the canvas, keeping the canvas size in step with the roster and
+		/// details flags on every frame (SetSizeUv ignores no-op changes). A button opens or closes
+		/// the crew roster; below it, the status pane and roster side by side, or the status pane
+		/// alone.
+		/// </summary>
+		internal void DrawCanvasContent(GEffectsCanvas canvas, float2 windowPosPixels, float2 windowSizePixels)
+		{
+			float pad = ConsoleStyle.ContentPaddingPx;
+			float2 origin = new float2(windowPosPixels.X + pad, windowPosPixels.Y + pad);
+			ImGui.SetCursorScreenPos(ref origin);
+			if (ConsoleWidgets.Button(_crewPanelOpen ? "Hide crew" : "Show crew"))
+			{
+				_crewPanelOpen = !_crewPanelOpen;
+			}
+			canvas.SetSizeUv(_crewPanelOpen ? SizeUvXExpanded : SizeUvXCollapsed,
+				_expanded ? SizeUvYDetails : _crewPanelOpen ? SizeUvYCrew : SizeUvY);
+
+			float2 bodyMin = new float2(origin.X, ImGui.GetItemRectMax().Y + pad);
+			if (!_crewPanelOpen)
+			{
+				ImGui.SetCursorScreenPos(ref bodyMin);
+				DrawStatusPane(canvas, _instance, _crewStatusMessage);
+				return;
+			}
+			float2 bodySize = new float2(windowSizePixels.X - pad * 2f,
+				windowPosPixels.Y + windowSizePixels.Y - pad - bodyMin.Y);
+			DrawCrewLayout(canvas, _instance, _crewStatusMessage, _crew, bodyMin, bodySize);
+		}
+
 		void DrawCrewLayout(
 			GEffectsCanvas canvas,
 			KSAGEffectsLogicInstance instance,
