@@ -1,15 +1,26 @@
 /*
  * The mod's entry and shared state: one simulation instance per crew member (an EVA kitten's by
  * its vehicle Id), and the global and per-vessel switches for visual and physiological effects.
+ * The game calls OnLoad once, then OnUpdate every frame: each vessel of the current system feeds
+ * its crew its body-axis load in G, and the scheduler runs the buffered updates as one wave.
  */
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
 using KSA;
+using KSAGEffects.Ui;
 
 namespace KSAGEffects;
 
 public static class KSAGEffects
 {
+   const double StandardGravity = 9.80665;
+
+   /// <summary>
+   /// Reused every frame; the scheduler takes what it needs from it before returning.
+   /// </summary>
+   static readonly List<KSAGEffectsLogicInstance> _touchedInstances = new();
    static readonly ConcurrentDictionary<string, bool> _vesselVisualEffects = new();
    static readonly ConcurrentDictionary<string, bool> _vesselPhysiologicalEffects = new();
 
@@ -62,5 +73,52 @@ public static class KSAGEffects
          }
       }
       return instances;
+   }
+
+   internal static GEffectsPlayerUi PlayerUi { get; private set; }
+   internal static GEffectsCanvas Canvas { get; private set; }
+   internal static GEffectsDebugUi DebugUi { get; private set; }
+
+   /// <summary>
+   /// Applies the seated-crew pose patches and creates the crew panel, its canvas and the
+   /// diagnostics window.
+   /// </summary>
+   public static void OnLoad()
+   {
+      new Harmony("KSAGEffects").PatchAll(typeof(KSAGEffects).Assembly);
+      PlayerUi = new GEffectsPlayerUi();
+      Canvas = new GEffectsCanvas(PlayerUi);
+      Canvas.SetSizeUv(GEffectsPlayerUi.SizeUvXCollapsed, GEffectsPlayerUi.SizeUvY);
+      DebugUi = new GEffectsDebugUi();
+   }
+
+   public static void OnUpdate(double dt)
+   {
+      _touchedInstances.Clear();
+      foreach (Vehicle vehicle in Universe.CurrentSystem?.All.OfType<Vehicle>() ?? Enumerable.Empty<Vehicle>())
+      {
+         var a = vehicle.BodyAcceleration;
+         foreach (KSAGEffectsLogicInstance instance in GetCrew(vehicle))
+         {
+            // A kitten on EVA feels its suit's thrusters directly, so its input is smoothed.
+            instance.AddPendingInput(dt, a.X / StandardGravity, a.Y / StandardGravity, a.Z / StandardGravity,
+               vehicle.Id, smoothInputs: vehicle is KittenEva);
+            _touchedInstances.Add(instance);
+         }
+      }
+      GEffectsScheduler.Dispatch(_touchedInstances);
+   }
+
+   /// <summary>
+   /// The vessel's crew, and for a kitten on EVA its own instance, keyed by the vehicle Id.
+   /// </summary>
+   static List<KSAGEffectsLogicInstance> GetCrew(Vehicle vehicle)
+   {
+      List<KSAGEffectsLogicInstance> crew = GetVehicleInstances(vehicle);
+      if (vehicle is KittenEva)
+      {
+         crew.Add(GetLogicInstance(vehicle.Id));
+      }
+      return crew;
    }
 }

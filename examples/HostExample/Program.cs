@@ -1,0 +1,151 @@
+/*
+ * Example host: plays the game's part around the mod and no more. It builds a system with a
+ * crewed vessel (Orca: Mira and Tove seated), a second vessel (Pike: Bram) and a kitten on EVA
+ * (Sela), calls OnLoad, runs its arguments as steps in order, and prints the crew's readings and
+ * the seats' poses at the end.
+ *
+ *   control=ID      the controlled vessel
+ *   g=X,Y,Z         the controlled vessel's body-axis specific force in G (X forward, Y left,
+ *                   Z toward the feet: 0,0,-1 is sitting upright in 1 G, 0,0,-7 is 7 G headward)
+ *   run=SECONDS     50 frames a second: OnUpdate, then every seat's render
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Numerics;
+using System.Threading;
+using Brutal.Numerics;
+using KSA;
+using RenderCore;
+using RenderCore.Animation;
+
+namespace HostExample;
+
+static class Program
+{
+   const float FrameSeconds = 0.02f;
+   const float StandardGravity = 9.80665f;
+   const int Neck = 1;
+   const int Head = 2;
+   const int LeftEye = 3;
+   const int RightEye = 4;
+
+   /// <summary>
+   /// A seated kitten's bones, in centimetres: root, neck, head and the two eyes.
+   /// </summary>
+   static readonly string[] BoneNames = { "Root_M", "Neck_M", "Head_M", "Eye_L", "Eye_R" };
+   static readonly float4x4[] BindPose =
+   {
+      Matrix4x4.Identity,
+      Matrix4x4.CreateTranslation(0f, 50f, 0f),
+      Matrix4x4.CreateTranslation(0f, 62f, 0f),
+      Matrix4x4.CreateTranslation(3f, 66f, 8f),
+      Matrix4x4.CreateTranslation(-3f, 66f, 8f),
+   };
+
+   sealed record Seat(string Kitten, IVASeat IvaSeat, Skeleton Skeleton, CatConditionAnim Condition);
+
+   static readonly List<Seat> _seats = new();
+
+   static void Main(string[] args)
+   {
+      var orca = new Vehicle("Orca");
+      var pike = new Vehicle("Pike");
+      var sela = new KittenEva("Sela");
+      Universe.CurrentSystem = new CelestialSystem();
+      Universe.CurrentSystem.All.AddRange(new object[] { orca, pike, sela });
+      Universe.ControlledVehicle = orca;
+      foreach ((string kitten, string vessel) in new[] { ("Mira", "Orca"), ("Tove", "Orca"), ("Bram", "Pike") })
+      {
+         Universe.KittenRoster.Kittens.Add(new KittenRosterEntryData(kitten) { AssignedVehicleId = vessel });
+         _seats.Add(NewSeat(kitten));
+      }
+
+      KSAGEffects.KSAGEffects.OnLoad();
+      foreach (string arg in args)
+      {
+         string[] step = arg.Split('=', 2);
+         switch (step[0])
+         {
+            case "control":
+               Universe.ControlledVehicle = Universe.CurrentSystem.All.OfType<Vehicle>().Single(v => v.Id == step[1]);
+               break;
+            case "g":
+               float[] g = step[1].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+               Universe.ControlledVehicle!.BodyAcceleration =
+                  new float3(g[0] * StandardGravity, g[1] * StandardGravity, g[2] * StandardGravity);
+               break;
+            case "run":
+               Run(double.Parse(step[1], CultureInfo.InvariantCulture));
+               break;
+            default:
+               Console.Error.WriteLine($"Unknown step '{arg}'.");
+               Environment.Exit(2);
+               break;
+         }
+      }
+      Print();
+   }
+
+   static Seat NewSeat(string kitten)
+   {
+      var skeleton = new Skeleton(BoneNames, BindPose);
+      var condition = new CatConditionAnim();
+      var eyes = new CatEyeAnim(new CharacterAvatar(new AvatarCore(Head, LeftEye, RightEye)));
+      var seat = new IVASeat(new KittenRenderable(skeleton, condition, eyes)) { AssignedKittenHash = KeyHash.Make(kitten) };
+      return new Seat(kitten, seat, skeleton, condition);
+   }
+
+   static void Run(double seconds)
+   {
+      for (int frame = 0; frame < Math.Round(seconds / FrameSeconds); frame++)
+      {
+         // A game frame takes real time, which lets the mod's background wave finish; a
+         // millisecond stands in for it, so the example runs faster than real time.
+         Thread.Sleep(1);
+         KSAGEffects.KSAGEffects.OnUpdate(FrameSeconds);
+         foreach (Seat seat in _seats)
+         {
+            seat.IvaSeat.UpdateSeatedRenderable(FrameSeconds);
+         }
+      }
+      // Whatever a busy wave left buffered is handed on, and the last wave is given time to end.
+      Thread.Sleep(20);
+      KSAGEffects.KSAGEffects.OnUpdate(0);
+      Thread.Sleep(20);
+   }
+
+   static void Print()
+   {
+      Console.WriteLine("Crew:");
+      foreach ((string id, var instance) in KSAGEffects.KSAGEffects.GEffectsInstances.OrderBy(pair => pair.Key))
+      {
+         string state = instance.IsDead ? "dead" : instance.IsUnconscious ? "unconscious" : "conscious";
+         Console.WriteLine(FormattableString.Invariant(
+            $"  {id,-5} {state,-11} consciousness {instance.ConsciousnessLevel:F2}  perfusion {instance.PhysModel.PerfusionLevel:F2}  brain O2 {instance.BrainO2:F2}  Gz {instance.LastGz:F2}  t {instance.Time:F1} s"));
+      }
+      Console.WriteLine("Seats:");
+      foreach (Seat seat in _seats)
+      {
+         Matrix4x4 head = seat.Skeleton.WorldTransforms[Head];
+         float headOffset = Vector3.Distance(head.Translation, ((Matrix4x4)BindPose[Head]).Translation);
+         Console.WriteLine(FormattableString.Invariant(
+            $"  {seat.Kitten,-5} unconscious weight {seat.Condition.UnconsciousWeight:F2}  degraded weight {seat.Condition.DegradedWeight:F2}  head offset {headOffset:F2} cm  eye offset {EyeOffsetDegrees(seat.Skeleton, LeftEye):F1} deg"));
+      }
+   }
+
+   /// <summary>
+   /// How far the eye looks away from where the stock pose puts it on the head.
+   /// </summary>
+   static double EyeOffsetDegrees(Skeleton skeleton, int eye)
+   {
+      Matrix4x4.Invert(BindPose[Head], out Matrix4x4 inverseHeadBind);
+      Matrix4x4 eyeBind = BindPose[eye];
+      Matrix4x4 head = skeleton.WorldTransforms[Head];
+      Matrix4x4 stock = eyeBind * inverseHeadBind * head;
+      Vector3 stockForward = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitZ, stock));
+      Vector3 forward = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitZ, skeleton.WorldTransforms[eye]));
+      return Math.Acos(Math.Clamp(Vector3.Dot(stockForward, forward), -1f, 1f)) * 180.0 / Math.PI;
+   }
+}

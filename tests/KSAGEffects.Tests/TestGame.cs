@@ -1,0 +1,58 @@
+/*
+ * Plays the game's part for the tests, as the example host does: a system of vessels with their
+ * roster, seated kittens, and the mod loaded once for the whole test run.
+ */
+using System.Numerics;
+using Brutal.Numerics;
+using KSA;
+using RenderCore;
+using RenderCore.Animation;
+
+namespace KSAGEffects.Tests;
+
+internal static class TestGame
+{
+   internal const int Head = 1;
+   internal const int LeftEye = 2;
+   internal static readonly float4x4[] BindPose =
+   {
+      Matrix4x4.CreateTranslation(0f, 50f, 0f),
+      Matrix4x4.CreateTranslation(0f, 62f, 0f),
+      Matrix4x4.CreateTranslation(3f, 66f, 8f),
+      Matrix4x4.CreateTranslation(-3f, 66f, 8f),
+   };
+
+   static TestGame() => KSAGEffects.OnLoad();
+
+   /// <summary>
+   /// Starts afresh with these vessels and crews, every switch on, the first vessel controlled.
+   /// </summary>
+   internal static void Start(params (Vehicle Vehicle, string[] Crew)[] vessels)
+   {
+      KSAGEffects.GEffectsInstances.Clear();
+      KSAGEffects.GlobalVisualEffectsEnabled = true;
+      KSAGEffects.GlobalPhysiologicalEffectsEnabled = true;
+      Universe.KittenRoster.Kittens.Clear();
+      Universe.CurrentSystem = new CelestialSystem();
+      Universe.ControlledVehicle = vessels[0].Vehicle;
+      foreach ((Vehicle vehicle, string[] crew) in vessels)
+      {
+         Universe.CurrentSystem.All.Add(vehicle);
+         KSAGEffects.SetVesselVisualEffectsEnabled(vehicle.Id, true);
+         KSAGEffects.SetVesselPhysiologicalEffectsEnabled(vehicle.Id, true);
+         foreach (string kitten in crew)
+         {
+            Universe.KittenRoster.Kittens.Add(new KittenRosterEntryData(kitten) { AssignedVehicleId = vehicle.Id });
+         }
+      }
+   }
+
+   internal static (IVASeat Seat, Skeleton Skeleton, CatConditionAnim Condition) NewSeat(string kitten)
+   {
+      var skeleton = new Skeleton(new[] { "Neck_M", "Head_M", "Eye_L", "Eye_R" }, BindPose);
+      var condition = new CatConditionAnim();
+      var eyes = new CatEyeAnim(new CharacterAvatar(new AvatarCore(Head, LeftEye, 3)));
+      var seat = new IVASeat(new KittenRenderable(skeleton, condition, eyes)) { AssignedKittenHash = KeyHash.Make(kitten) };
+      return (seat, skeleton, condition);
+   }
+}
