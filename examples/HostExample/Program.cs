@@ -1,22 +1,30 @@
 /*
  * Example host: plays the game's part around the mod and no more. It builds a system with a
  * crewed vessel (Orca: Mira and Tove seated), a second vessel (Pike: Bram) and a kitten on EVA
- * (Sela), calls OnLoad, runs its arguments as steps in order, and prints the crew's readings and
- * the seats' poses at the end.
+ * (Sela), binds the blur shader's push constants to a buffer, calls OnLoad, runs its arguments as
+ * steps in order, and prints the crew's readings, the seats' poses and the blur at the end.
  *
  *   control=ID      the controlled vessel
  *   g=X,Y,Z         the controlled vessel's body-axis specific force in G (X forward, Y left,
  *                   Z toward the feet: 0,0,-1 is sitting upright in 1 G, 0,0,-7 is 7 G headward)
- *   run=SECONDS     50 frames a second: OnUpdate, then every seat's render
+ *   run=SECONDS     50 frames a second: OnUpdate, every seat's render, then OnGui (silent)
+ *   key=CHORD       F7, Shift+F7 or F8, pressed in one silent GUI frame
+ *   click=TEXT      clicks, in one silent GUI frame, the first button whose ID path and label
+ *                   end with TEXT (e.g. "Mira/Disable", "KSAGEffectsCrewDetail_Mira/Close")
+ *   draw            one GUI frame with its transcript printed
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Numerics;
+using System.Runtime.InteropServices;
 using System.Threading;
+using Brutal.ImGuiApi;
 using Brutal.Numerics;
 using KSA;
+using KSAGEffects.Shaders;
 using RenderCore;
 using RenderCore.Animation;
 
@@ -47,6 +55,7 @@ static class Program
    sealed record Seat(string Kitten, IVASeat IvaSeat, Skeleton Skeleton, CatConditionAnim Condition);
 
    static readonly List<Seat> _seats = new();
+   static GEffectsBlurPushConstantsBuffer _blur;
 
    static void Main(string[] args)
    {
@@ -62,6 +71,9 @@ static class Program
          _seats.Add(NewSeat(kitten));
       }
 
+      KeyHash blurAsset = KeyHash.Make("GEffectsBlurPushConstantsBufferAsset");
+      GEffectsBlurPushConstantsBuffer.LookupSpan = hash =>
+         hash == blurAsset ? MemoryMarshal.CreateSpan(ref _blur, 1) : Span<GEffectsBlurPushConstantsBuffer>.Empty;
       KSAGEffects.KSAGEffects.OnLoad();
       foreach (string arg in args)
       {
@@ -78,6 +90,26 @@ static class Program
                break;
             case "run":
                Run(double.Parse(step[1], CultureInfo.InvariantCulture));
+               break;
+            case "key":
+               ImGui.PressKeyChord(step[1] switch
+               {
+                  "F7" => ImGuiKey.F7,
+                  "Shift+F7" => ImGuiKey.ModShift | ImGuiKey.F7,
+                  "F8" => ImGuiKey.F8,
+                  _ => throw new ArgumentException($"Unknown key '{step[1]}'."),
+               });
+               GuiFrame();
+               break;
+            case "click":
+               ImGui.QueueClick(step[1]);
+               GuiFrame();
+               break;
+            case "draw":
+               Console.WriteLine("--- frame ---");
+               ImGui.Transcript = Console.Out;
+               GuiFrame();
+               ImGui.Transcript = TextWriter.Null;
                break;
             default:
                Console.Error.WriteLine($"Unknown step '{arg}'.");
@@ -109,6 +141,7 @@ static class Program
          {
             seat.IvaSeat.UpdateSeatedRenderable(FrameSeconds);
          }
+         GuiFrame();
       }
       // Whatever a busy wave left buffered is handed on, and the last wave is given time to end.
       Thread.Sleep(20);
@@ -116,7 +149,13 @@ static class Program
       Thread.Sleep(20);
    }
 
-   static void Print()
+   static void GuiFrame()
+   {
+      ImGui.NewFrame();
+      KSAGEffects.KSAGEffects.OnGui();
+   }
+
+   static unsafe void Print()
    {
       Console.WriteLine("Crew:");
       foreach ((string id, var instance) in KSAGEffects.KSAGEffects.GEffectsInstances.OrderBy(pair => pair.Key))
@@ -133,6 +172,12 @@ static class Program
          Console.WriteLine(FormattableString.Invariant(
             $"  {seat.Kitten,-5} unconscious weight {seat.Condition.UnconsciousWeight:F2}  degraded weight {seat.Condition.DegradedWeight:F2}  head offset {headOffset:F2} cm  eye offset {EyeOffsetDegrees(seat.Skeleton, LeftEye):F1} deg"));
       }
+      var weights = new List<string>();
+      for (int tap = 0; tap < 21; tap++)
+      {
+         weights.Add(_blur.Weights[tap].ToString("F3", CultureInfo.InvariantCulture));
+      }
+      Console.WriteLine($"Blur: radius {_blur.Radius}, weights {string.Join(" ", weights)}");
    }
 
    /// <summary>

@@ -3,12 +3,16 @@
  * its vehicle Id), and the global and per-vessel switches for visual and physiological effects.
  * The game calls OnLoad once, then OnUpdate every frame: each vessel of the current system feeds
  * its crew its body-axis load in G, and the scheduler runs the buffered updates as one wave.
+ * OnGui draws the crew panel, detail windows and diagnostics, and writes the blur push constants.
  */
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using Brutal.ImGuiApi;
 using HarmonyLib;
 using KSA;
+using KSAGEffects.Shaders;
 using KSAGEffects.Ui;
 
 namespace KSAGEffects;
@@ -16,6 +20,12 @@ namespace KSAGEffects;
 public static class KSAGEffects
 {
    const double StandardGravity = 9.80665;
+   /// <summary>
+   /// The widest blur, in taps each side of the centre: the push constants hold 21 weights.
+   /// </summary>
+   const int MaxBlurRadius = 20;
+   static readonly KeyHash BlurPushConstantsHash = KeyHash.Make("GEffectsBlurPushConstantsBufferAsset");
+   static bool _crewPanelShown;
 
    /// <summary>
    /// Reused every frame; the scheduler takes what it needs from it before returning.
@@ -120,5 +130,77 @@ public static class KSAGEffects
          crew.Add(GetLogicInstance(vehicle.Id));
       }
       return crew;
+   }
+
+   /// <summary>
+   /// F7 shows or hides the crew panel, Shift+F7 shows it with details, F8 opens or closes the
+   /// diagnostics. The controlled vessel's crew goes to the player UI every frame, as its detail
+   /// windows stay up while the panel is hidden; its first member is the main view, whose blur
+   /// the push constants carry.
+   /// </summary>
+   public static void OnGui()
+   {
+      if (ImGui.IsKeyChordPressed(ImGuiKey.ModShift | ImGuiKey.F7))
+      {
+         PlayerUi.OpenExpanded();
+         _crewPanelShown = true;
+      }
+      else if (ImGui.IsKeyChordPressed(ImGuiKey.F7))
+      {
+         _crewPanelShown = !_crewPanelShown;
+      }
+      if (ImGui.IsKeyChordPressed(ImGuiKey.F8))
+      {
+         DebugUi.IsOpen = !DebugUi.IsOpen;
+      }
+
+      Vehicle controlled = Universe.ControlledVehicle;
+      List<KSAGEffectsLogicInstance> crew = controlled is null ? new() : GetCrew(controlled);
+      KSAGEffectsLogicInstance mainView = crew.FirstOrDefault();
+      string message = controlled is null ? "No vessel is controlled."
+         : mainView is null ? $"{controlled.Id} has no crew."
+         : $"Viewing stats for {controlled.Id}.";
+      List<Vehicle> vehicles = Universe.CurrentSystem?.All.OfType<Vehicle>().ToList() ?? new();
+      PlayerUi.Draw(mainView, message, crew, vehicles, controlled);
+      if (_crewPanelShown)
+      {
+         Canvas.Draw();
+      }
+      DebugUi.Draw();
+      WriteBlurPushConstants(mainView);
+   }
+
+   /// <summary>
+   /// Radius from the main view's blur level (0 while its own or its vessel's visual effects are
+   /// off), then Weights[0..Radius] as a one-sided Gaussian that sums to 1 with the centre counted
+   /// once and every other tap twice; the weights past the radius are zero.
+   /// </summary>
+   static unsafe void WriteBlurPushConstants(KSAGEffectsLogicInstance mainView)
+   {
+      if (GEffectsBlurPushConstantsBuffer.LookupSpan is not { } lookup)
+      {
+         return;
+      }
+      Span<GEffectsBlurPushConstantsBuffer> buffer = lookup(BlurPushConstantsHash);
+      if (buffer.IsEmpty)
+      {
+         return;
+      }
+
+      ref GEffectsBlurPushConstantsBuffer constants = ref buffer[0];
+      bool visible = mainView is not null && mainView.VisualEffectsEnabled && AreVisualEffectsEnabled(mainView.VesselId);
+      int radius = visible ? (int)Math.Round(mainView.VisualBlurLevel * MaxBlurRadius) : 0;
+      double sigma = Math.Max(radius / 2.0, 1.0);
+      double sum = 0;
+      for (int tap = 0; tap <= radius; tap++)
+      {
+         double weight = Math.Exp(-tap * tap / (2 * sigma * sigma));
+         sum += tap == 0 ? weight : 2 * weight;
+      }
+      for (int tap = 0; tap <= MaxBlurRadius; tap++)
+      {
+         constants.Weights[tap] = tap <= radius ? (float)(Math.Exp(-tap * tap / (2 * sigma * sigma)) / sum) : 0f;
+      }
+      constants.Radius = radius;
    }
 }

@@ -2,7 +2,9 @@
  * Plays the game's part for the tests, as the example host does: a system of vessels with their
  * roster, seated kittens, and the mod loaded once for the whole test run.
  */
+using System.IO;
 using System.Numerics;
+using Brutal.ImGuiApi;
 using Brutal.Numerics;
 using KSA;
 using RenderCore;
@@ -54,5 +56,23 @@ internal static class TestGame
       var eyes = new CatEyeAnim(new CharacterAvatar(new AvatarCore(Head, LeftEye, 3)));
       var seat = new IVASeat(new KittenRenderable(skeleton, condition, eyes)) { AssignedKittenHash = KeyHash.Make(kitten) };
       return (seat, skeleton, condition);
+   }
+
+   /// <summary>
+   /// One GUI frame with this input; returns its transcript.
+   /// </summary>
+   internal static string Frame(string? click = null, ImGuiKey key = ImGuiKey.None)
+   {
+      if (click is not null)
+      {
+         ImGui.QueueClick(click);
+      }
+      ImGui.PressKeyChord(key);
+      var transcript = new StringWriter();
+      ImGui.Transcript = transcript;
+      ImGui.NewFrame();
+      KSAGEffects.OnGui();
+      ImGui.Transcript = TextWriter.Null;
+      return transcript.ToString();
    }
 }
