@@ -192,14 +192,15 @@ public static class KSAGEffects
       int radius = visible ? (int)Math.Round(mainView.VisualBlurLevel * MaxBlurRadius) : 0;
       double sigma = Math.Max(radius / 2.0, 1.0);
       double sum = 0;
-      for (int tap = 0; tap <= radius; tap++)
-      {
-         double weight = Math.Exp(-tap * tap / (2 * sigma * sigma));
-         sum += tap == 0 ? weight : 2 * weight;
-      }
       for (int tap = 0; tap <= MaxBlurRadius; tap++)
       {
-         constants.Weights[tap] = tap <= radius ? (float)(Math.Exp(-tap * tap / (2 * sigma * sigma)) / sum) : 0f;
+         double weight = tap <= radius ? Math.Exp(-tap * tap / (2 * sigma * sigma)) : 0;
+         constants.Weights[tap] = (float)weight;
+         sum += tap == 0 ? weight : 2 * weight;
+      }
+      for (int tap = 0; tap <= radius; tap++)
+      {
+         constants.Weights[tap] /= (float)sum;
       }
       constants.Radius = radius;
    }

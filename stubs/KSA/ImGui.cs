@@ -27,7 +27,7 @@ public enum ImGuiTableFlags { None = 0, Resizable = 1 << 0, Borders = 0xF << 7 }
 [Flags]
 public enum ImGuiTableColumnFlags { None = 0, WidthStretch = 1 << 3, WidthFixed = 1 << 4 }
 
-public enum ImGuiCond { None = 0, Always = 1, FirstUseEver = 4 }
+public enum ImGuiCond { FirstUseEver = 4 }
 
 /// <summary>
 /// A key, or a key chord when a modifier flag is added to it.
