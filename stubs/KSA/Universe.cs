@@ -78,13 +78,14 @@ public readonly record struct KeyHash(ulong Value)
 
 public static class JobSystems
 {
-   public static WorkerPool? VehicleWorkerPool { get; set; }
+   /// <summary>
+   /// The stand-in runs no worker pool of its own.
+   /// </summary>
+   public static WorkerPool? VehicleWorkerPool => null;
 }
 
 public sealed class WorkerPool
 {
-   public WorkerPool(int workerCount) => WorkerCount = workerCount;
-
    public int WorkerCount { get; }
 }
 
