@@ -40,16 +40,16 @@ static class Program
    const int RightEye = 4;
 
    /// <summary>
-   /// A seated kitten's bones, in centimetres: root, neck, head and the two eyes.
+   /// A seated kitten's bones, in metres: root, neck, head and the two eyes.
    /// </summary>
    static readonly string[] BoneNames = { "Root_M", "Neck_M", "Head_M", "Eye_L", "Eye_R" };
    static readonly float4x4[] BindPose =
    {
       Matrix4x4.Identity,
-      Matrix4x4.CreateTranslation(0f, 50f, 0f),
-      Matrix4x4.CreateTranslation(0f, 62f, 0f),
-      Matrix4x4.CreateTranslation(3f, 66f, 8f),
-      Matrix4x4.CreateTranslation(-3f, 66f, 8f),
+      Matrix4x4.CreateTranslation(0f, 0.50f, 0f),
+      Matrix4x4.CreateTranslation(0f, 0.62f, 0f),
+      Matrix4x4.CreateTranslation(0.03f, 0.66f, 0.08f),
+      Matrix4x4.CreateTranslation(-0.03f, 0.66f, 0.08f),
    };
 
    sealed record Seat(string Kitten, IVASeat IvaSeat, Skeleton Skeleton, CatConditionAnim Condition);
@@ -170,7 +170,7 @@ static class Program
          Matrix4x4 head = seat.Skeleton.WorldTransforms[Head];
          float headOffset = Vector3.Distance(head.Translation, ((Matrix4x4)BindPose[Head]).Translation);
          Console.WriteLine(FormattableString.Invariant(
-            $"  {seat.Kitten,-5} unconscious weight {seat.Condition.UnconsciousWeight:F2}  degraded weight {seat.Condition.DegradedWeight:F2}  head offset {headOffset:F2} cm  eye offset {EyeOffsetDegrees(seat.Skeleton, LeftEye):F1} deg"));
+            $"  {seat.Kitten,-5} unconscious weight {seat.Condition.UnconsciousWeight:F2}  degraded weight {seat.Condition.DegradedWeight:F2}  head offset {headOffset * 100:F2} cm  eye offset {EyeOffsetDegrees(seat.Skeleton, LeftEye):F1} deg"));
       }
       var weights = new List<string>();
       for (int tap = 0; tap < 21; tap++)

@@ -184,7 +184,7 @@ internal static class IvaConditionPoses
    /// </summary>
    static float3 HeadLagTarget(double gx, double gy, double gz) => new(
       (float)Math.Clamp(-gy * 0.045, -0.20, 0.20),
-      (float)Math.Clamp(-gz * UnfocusedGazeOnset, -2.0, 2.0),
+      (float)Math.Clamp(-gz * 0.0045, -0.02, 0.02),
       (float)Math.Clamp(-gx * 0.045, -0.20, 0.20));
 
    [HarmonyPatch(typeof(CatEyeAnim), nameof(CatEyeAnim.UpdateSkeleton))]

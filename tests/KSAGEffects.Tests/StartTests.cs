@@ -52,6 +52,8 @@ public class StartTests
       Render(seat);
       Assert.True(condition.UnconsciousWeight > 0.9f);
       Assert.True(MovedFromBind(skeleton, TestGame.Head));
+      // 7 G along the body Z axis lowers the head only slightly: at most 2 cm.
+      Assert.True(DistanceFromBind(skeleton, TestGame.Head) <= 0.0201f);
       Assert.True(MovedFromBind(skeleton, TestGame.LeftEye));
 
       KSAGEffects.SetVesselVisualEffectsEnabled("Orca", false);
@@ -70,6 +72,9 @@ public class StartTests
    }
 
    static bool MovedFromBind(RenderCore.Animation.Skeleton skeleton, int bone) =>
+      DistanceFromBind(skeleton, bone) > 0.001f;
+
+   static float DistanceFromBind(RenderCore.Animation.Skeleton skeleton, int bone) =>
       Vector3.Distance(((Matrix4x4)skeleton.WorldTransforms[bone]).Translation,
-         ((Matrix4x4)TestGame.BindPose[bone]).Translation) > 0.1f;
+         ((Matrix4x4)TestGame.BindPose[bone]).Translation);
 }

@@ -18,10 +18,10 @@ internal static class TestGame
    internal const int LeftEye = 2;
    internal static readonly float4x4[] BindPose =
    {
-      Matrix4x4.CreateTranslation(0f, 50f, 0f),
-      Matrix4x4.CreateTranslation(0f, 62f, 0f),
-      Matrix4x4.CreateTranslation(3f, 66f, 8f),
-      Matrix4x4.CreateTranslation(-3f, 66f, 8f),
+      Matrix4x4.CreateTranslation(0f, 0.50f, 0f),
+      Matrix4x4.CreateTranslation(0f, 0.62f, 0f),
+      Matrix4x4.CreateTranslation(0.03f, 0.66f, 0.08f),
+      Matrix4x4.CreateTranslation(-0.03f, 0.66f, 0.08f),
    };
 
    static TestGame() => KSAGEffects.OnLoad();
