@@ -59,8 +59,8 @@ internal static class IvaConditionPoses
    /// <summary>
    /// Keyed weakly by the eye animation, so an entry does not keep a discarded animation alive.
    /// </summary>
-   static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CatEyeAnim, GazeState> GazeStates = new();
-   static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CatEyeAnim, HeadLagState> HeadLagStates = new();
+   static readonly ConditionalWeakTable<CatEyeAnim, GazeState> GazeStates = new();
+   static readonly ConditionalWeakTable<CatEyeAnim, HeadLagState> HeadLagStates = new();
    /// <summary>
    /// Per thread, so a render on one thread never sees another thread's seat; it is null outside
    /// UpdateSeatedRenderable, which turns both skeleton patches into no-ops there.

@@ -15,11 +15,11 @@ namespace KSAGEffects
 {
     public class KSAGEffectsLogicInstance : GEffectsLogicInstance, IDisposable
     {
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<string, KSAGEffectsLogicInstance> namedInstances = new();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<string, KSAGEffectsLogicInstance> _namedInstances = new();
 
         private long _lastUpdateTickCount;
         private readonly object _stateLock = new();
-        private volatile bool enabled = true;
+        private volatile bool _enabled = true;
         private double _pendingDt;
         private double _pendingGxDt;
         private double _pendingGyDt;
@@ -34,7 +34,7 @@ namespace KSAGEffects
         private double _smoothGz;
         private bool _hasSmoothingState;
 
-        public static System.Runtime.CompilerServices.ConditionalWeakTable<string, KSAGEffectsLogicInstance> NamedInstances => namedInstances;
+        public static System.Runtime.CompilerServices.ConditionalWeakTable<string, KSAGEffectsLogicInstance> NamedInstances => _namedInstances;
 
         public string KittenId { get; private set; }
         internal string VesselId { get; private set; }
@@ -50,7 +50,7 @@ namespace KSAGEffects
             }
         }
 
-        public bool Enabled { get => enabled; set => enabled = value; }
+        public bool Enabled { get => _enabled; set => _enabled = value; }
         /// <summary>
         /// Physiology also needs the per-vessel check to pass, while visual effects follow only the
         /// instance switch.
