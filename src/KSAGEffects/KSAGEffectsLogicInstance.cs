@@ -172,7 +172,7 @@ namespace KSAGEffects
             }
         }
 
-        public string CreateDiagnosticDump()
+        public new string CreateDiagnosticDump()
         {
             string gDump;
             long updated;

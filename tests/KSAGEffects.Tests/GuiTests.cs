@@ -100,6 +100,6 @@ public class GuiTests
       Assert.True(Radius(6) > partial);
       KSAGEffects.SetVesselVisualEffectsEnabled("Orca", false);
       Assert.Equal(0, Radius(0));
-      GEffectsBlurPushConstantsBuffer.LookupSpan = null;
+      GEffectsBlurPushConstantsBuffer.LookupSpan = null!;
    }
 }
