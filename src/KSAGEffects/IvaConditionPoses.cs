@@ -281,7 +281,7 @@ internal static class IvaConditionPoses
       var yaw = state.Weight * state.Offset.X;
       var pitch = state.Weight * state.Offset.Y;
       // The eye bone indices come from the avatar core.
-      var core = ((CatPostAnim)__instance).CharacterAvatar.Core;
+      var core = __instance.CharacterAvatar.Core;
       OffsetEye(skeleton, core.LeftEyeIndex, yaw, pitch);
       OffsetEye(skeleton, core.RightEyeIndex, yaw, pitch);
    }
