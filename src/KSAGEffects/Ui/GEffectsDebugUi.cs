@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
-using KSAGEffects;
 
 namespace KSAGEffects.Ui
 {
@@ -210,49 +209,49 @@ namespace KSAGEffects.Ui
                 return;
             }
 
-                KSA.ConsoleWidgets.Rule();
-                ImGui.Text($"Selected crew member: {selected.Name}");
-                // A crew member can be listed before any simulation instance exists for them, so
-                // this case is handled separately.
-                if (!KSAGEffects.GEffectsInstances.TryGetValue(selected.Name, out KSAGEffectsLogicInstance? selectedInstance) || selectedInstance is null)
-                {
-                    ImGui.Text("Not initialized; no physiological state is available.");
-                    return;
-                }
+            KSA.ConsoleWidgets.Rule();
+            ImGui.Text($"Selected crew member: {selected.Name}");
+            // A crew member can be listed before any simulation instance exists for them, so
+            // this case is handled separately.
+            if (!KSAGEffects.GEffectsInstances.TryGetValue(selected.Name, out KSAGEffectsLogicInstance? selectedInstance) || selectedInstance is null)
+            {
+                ImGui.Text("Not initialized; no physiological state is available.");
+                return;
+            }
 
-                ImGui.Text(GetInstanceState(selectedInstance));
-                ImGui.Text($"Last input: Gx {selectedInstance.LastGx:F3}, Gy {selectedInstance.LastGy:F3}, Gz {selectedInstance.LastGz:F3}");
-                ImGui.Text($"Consciousness {selectedInstance.ConsciousnessLevel:P1} | perfusion {selectedInstance.PhysModel.PerfusionLevel:P1} | brain O2 {selectedInstance.BrainO2:P1}");
-                ImGui.Text($"Tunnel vision {selectedInstance.VisualTunnelVisionLevel:P1} | redout {selectedInstance.VisualRedoutLevel:P1} | LoC {selectedInstance.VisualLoCLevel:P1}");
-                ImGui.Text($"Time {selectedInstance.Time:F2}s | stable {selectedInstance.IsStable} | dead {selectedInstance.IsDead}");
-                ImGui.PushID(selected.Name);
-                // Short-circuiting keeps exactly one of Disable or Enable drawn per frame,
-                // matching the current flag.
-                if (selectedInstance.Enabled && KSA.ConsoleWidgets.DangerButton("Disable".AsSpan()))
-                {
-                    selectedInstance.Enabled = false;
-                }
-                else if (!selectedInstance.Enabled && KSA.ConsoleWidgets.PositiveButton("Enable".AsSpan()))
-                {
-                    selectedInstance.Enabled = true;
-                }
-                ImGui.SameLine();
-                if (KSA.ConsoleWidgets.Button("Reset".AsSpan()))
-                {
-                    // This goes through the locked override, which also clears the update stamp,
-                    // so the state reads as stale until the next simulation step.
-                    selectedInstance.Reset();
-                }
-                ImGui.SameLine();
-                if (KSA.ConsoleWidgets.PrimaryButton("Copy diagnostics".AsSpan()))
-                {
-                    // The clipboard receives the instance header lines followed by the base
-                    // simulation dump.
-                    ImGui.SetClipboardText(selectedInstance.CreateDiagnosticDump());
-                    _copyConfirmation = $"Diagnostics copied for {selected.Name}.";
-                    _copyConfirmationUntil = Environment.TickCount64 + 2000;
-                }
-                ImGui.PopID();
+            ImGui.Text(GetInstanceState(selectedInstance));
+            ImGui.Text($"Last input: Gx {selectedInstance.LastGx:F3}, Gy {selectedInstance.LastGy:F3}, Gz {selectedInstance.LastGz:F3}");
+            ImGui.Text($"Consciousness {selectedInstance.ConsciousnessLevel:P1} | perfusion {selectedInstance.PhysModel.PerfusionLevel:P1} | brain O2 {selectedInstance.BrainO2:P1}");
+            ImGui.Text($"Tunnel vision {selectedInstance.VisualTunnelVisionLevel:P1} | redout {selectedInstance.VisualRedoutLevel:P1} | LoC {selectedInstance.VisualLoCLevel:P1}");
+            ImGui.Text($"Time {selectedInstance.Time:F2}s | stable {selectedInstance.IsStable} | dead {selectedInstance.IsDead}");
+            ImGui.PushID(selected.Name);
+            // Short-circuiting keeps exactly one of Disable or Enable drawn per frame,
+            // matching the current flag.
+            if (selectedInstance.Enabled && KSA.ConsoleWidgets.DangerButton("Disable".AsSpan()))
+            {
+                selectedInstance.Enabled = false;
+            }
+            else if (!selectedInstance.Enabled && KSA.ConsoleWidgets.PositiveButton("Enable".AsSpan()))
+            {
+                selectedInstance.Enabled = true;
+            }
+            ImGui.SameLine();
+            if (KSA.ConsoleWidgets.Button("Reset".AsSpan()))
+            {
+                // This goes through the locked override, which also clears the update stamp,
+                // so the state reads as stale until the next simulation step.
+                selectedInstance.Reset();
+            }
+            ImGui.SameLine();
+            if (KSA.ConsoleWidgets.PrimaryButton("Copy diagnostics".AsSpan()))
+            {
+                // The clipboard receives the instance header lines followed by the base
+                // simulation dump.
+                ImGui.SetClipboardText(selectedInstance.CreateDiagnosticDump());
+                _copyConfirmation = $"Diagnostics copied for {selected.Name}.";
+                _copyConfirmationUntil = Environment.TickCount64 + 2000;
+            }
+            ImGui.PopID();
         }
 
         /// <summary>

@@ -412,8 +412,7 @@ namespace KSAGEffects.Ui
 
 		void DrawCrewDetailWindows(IReadOnlyList<KSAGEffectsLogicInstance> crew)
 		{
-			foreach (
-				KSAGEffectsLogicInstance member in crew)
+			foreach (KSAGEffectsLogicInstance member in crew)
 			{
 				bool isOpen;
 				// Skips members with no entry or whose window was closed.
